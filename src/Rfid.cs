@@ -44,7 +44,14 @@ namespace Rfid
 
         public void AbrirPuerto()
         {
-            
+            // A port left open is closed and reopened; a failure to open goes to the caller.
+            if (sP.IsOpen) sP.Close();
+            sP.Open();
+        }
+
+        public string GetTag()
+        {
+            return _rfid;
         }
 
         public int IniciarLectura()
