@@ -135,28 +135,28 @@ namespace Rfid
                     {
                         tag += bArray[i];
                     }
-                }
-                // A tag already read in this session is reported first, then one already assigned;
-                // only a tag passing both checks is added and counted.
-                if (ExisteTag(tag))
-                {
-                    lblError.Text = "El Tag ya fue leído";
-                    lblError.Visible = true;
-                }
-
-                else
-                {
-                    if (fv.tagAsignado(tag))
+                    // A tag already read in this session is reported first, then one already assigned;
+                    // only a tag passing both checks is added and counted.
+                    if (ExisteTag(tag))
                     {
-                        lblError.Text = "El Tag leído ya se encuentra asignado";
+                        lblError.Text = "El Tag ya fue leído";
                         lblError.Visible = true;
                     }
+
                     else
                     {
-                        lblError.Visible = false;
-                        lstRfid.Add(tag);
-                        // The count lives only in the label text, which SetearForm sets to "0".
-                        lblCantiTags.Text = (System.Convert.ToInt64(lblCantiTags.Text) + 1).ToString();
+                        if (fv.tagAsignado(tag))
+                        {
+                            lblError.Text = "El Tag leído ya se encuentra asignado";
+                            lblError.Visible = true;
+                        }
+                        else
+                        {
+                            lblError.Visible = false;
+                            lstRfid.Add(tag);
+                            // The count lives only in the label text, which SetearForm sets to "0".
+                            lblCantiTags.Text = (System.Convert.ToInt64(lblCantiTags.Text) + 1).ToString();
+                        }
                     }
                 }
             }
