@@ -102,7 +102,7 @@ namespace Rfid
             
             if (iBuffer == 12)
             {
-                if ((System.Convert.ToInt32(bArray[10]) == 13) && (System.Convert.ToInt32(bArray[11])) == 10)
+                if (bArray[10] == 13 && bArray[11] == 10)
                 {
                     _rfid = null;
                     for (var i = 0; i < 10; i++)
@@ -128,7 +128,7 @@ namespace Rfid
 
             if (iBuffer == 12)
             {
-                if ((System.Convert.ToInt32(bArray[10]) == 13) && (System.Convert.ToInt32(bArray[11])) == 10)
+                if (bArray[10] == 13 && bArray[11] == 10)
                 {
                     tag = null;
                     for (var i = 0; i < 10; i++)

@@ -31,7 +31,7 @@ namespace Rfid
             // Accepts only 12 characters: 10 tag characters, then CR (13) and LF (10).
             if (iBuffer == 12)
             {
-                if ((System.Convert.ToInt32(bArray[10]) == 13) && (System.Convert.ToInt32(bArray[11])) == 10)
+                if (bArray[10] == 13 && bArray[11] == 10)
                 {
                     _rfid = null;
                     for (var i = 0; i < 10; i++)
