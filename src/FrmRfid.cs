@@ -130,7 +130,6 @@ namespace Rfid
             {
                 if (bArray[10] == 13 && bArray[11] == 10)
                 {
-                    tag = null;
                     for (var i = 0; i < 10; i++)
                     {
                         tag += bArray[i];
